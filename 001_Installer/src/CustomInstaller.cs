@@ -220,7 +220,7 @@ using Microsoft.Win32;
             {
                 XmlDocument config = new XmlDocument();
                 
-                config.Load(getOfficeSystemConfig_Path() + @"\" + CONFIG_FILE);
+                config.Load(getOfficeSystemConfig_Path().TrimEnd('\\') + @"\" + CONFIG_FILE);
                 XmlNode configuration = config.SelectSingleNode("configuration");
                 XmlNode appSettings = configuration.SelectSingleNode("appSettings");
 
@@ -273,7 +273,7 @@ using Microsoft.Win32;
 
                 // The path is resolved again from the registry, which is expected to give the same
                 // file that was loaded.
-                config.Save(getOfficeSystemConfig_Path() + @"\" + CONFIG_FILE);
+                config.Save(getOfficeSystemConfig_Path().TrimEnd('\\') + @"\" + CONFIG_FILE);
             }
             catch (Exception ex)
             {
