@@ -61,11 +61,6 @@ namespace Microsoft.AnalysisServices
         {
             Element.Document.Save(Element.Document.Annotation<String>());
         }
-
-        internal T GetEnum<T>(String attribute)
-        {
-            return (T)Enum.Parse(typeof(T), (String)Element.Attribute(attribute) ?? "None");
-        }
     }
 
     /// <summary>
@@ -260,6 +255,11 @@ namespace Microsoft.AnalysisServices
         {
             get { return GetEnum<ReadDefinitionAccess>("ReadDefinition"); }
             set { Element.SetAttributeValue("ReadDefinition", value); }
+        }
+
+        private T GetEnum<T>(String attribute)
+        {
+            return (T)Enum.Parse(typeof(T), (String)Element.Attribute(attribute) ?? "None");
         }
     }
 

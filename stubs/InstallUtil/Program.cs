@@ -10,9 +10,9 @@ using System.IO;
 using System.Reflection;
 using System.Runtime.Serialization.Formatters.Binary;
 
-public static class Program
+static class Program
 {
-    public static int Main(String[] args)
+    static int Main(String[] args)
     {
         String assemblyPath = Path.GetFullPath(args[args.Length - 1]);
         String statePath = assemblyPath + ".InstallState";
