@@ -156,6 +156,19 @@ namespace EPMEvents.Tests
         }
 
         [Fact]
+        public void ARolesFileThatCannotBeWrittenInTheLogFolderIsLoggedAsFailed()
+        {
+            String folder = NewFolder();
+            File.WriteAllText("missing.config", "<configuration><appSettings><add key=\"LogAdminCubeEvent\" value=\"false\" />"
+                + "<add key=\"LogFileEveryHour\" value=\"false\" /><add key=\"LogFolderPath\" value=\"missing\\\" /></appSettings></configuration>");
+
+            InDomain(Path.Combine(folder, "missing.config"), BuildCube);
+
+            Assert.Contains("FAILED to get AS OLAP Roles", EventLog());
+            Assert.False(File.Exists("OLAPRoles_for_OLAPSRV__PWA_Cube.txt"));
+        }
+
+        [Fact]
         public void AnUnknownDatabaseIsLoggedAsFailedWithoutACrash()
         {
             NewFolder();

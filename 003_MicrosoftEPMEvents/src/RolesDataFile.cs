@@ -53,10 +53,10 @@ namespace Microsoft.EPM.Events
                 }
                 catch (Exception)
                 {
-                    // After one second, writes to the process working folder instead; ReadFromFile
-                    // only looks in DataFolder, so such a file is not found on restore.
+                    // After one second, tries DataFolder once more, where ReadFromFile looks; a
+                    // second failure is thrown to the caller.
                     Thread.Sleep(1000);
-                    swData = new StreamWriter(Environment.CurrentDirectory + @"\" + String.Format("OLAPRoles_for_{0}.txt", rolesFile));
+                    swData = new StreamWriter(path);
                 }
             }
         }
