@@ -35,6 +35,14 @@ namespace Microsoft.AnalysisServices
             instance.AddAnnotation(path);
             databases = new DatabaseCollection(instance.Root);
         }
+
+        /// <summary>
+        /// Ends the session: the instance's databases are no longer held.
+        /// </summary>
+        public void Disconnect()
+        {
+            databases = null;
+        }
     }
 
     /// <summary>

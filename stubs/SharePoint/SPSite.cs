@@ -4,7 +4,7 @@ using System;
 
 namespace Microsoft.SharePoint
 {
-    public class SPSite
+    public class SPSite : IDisposable
     {
         public SPSite(Guid id)
         {
@@ -18,6 +18,10 @@ namespace Microsoft.SharePoint
         public String ServerRelativeUrl
         {
             get { return "/pwa"; }
+        }
+
+        public void Dispose()
+        {
         }
     }
 }

@@ -86,9 +86,9 @@ namespace Microsoft.EPM.Events.CubeEvent
             }
             finally
             {
-                // appLog is only built when logEvents is true, so it is only touched under the
-                // same check.
-                if (logEvents)
+                // appLog is only built when logEvents is true, and stays null if its constructor
+                // threw, so it is only touched when both hold.
+                if (logEvents && appLog != null)
                 {
                     if (exception != null)
                     {
@@ -102,6 +102,7 @@ namespace Microsoft.EPM.Events.CubeEvent
                     }
                     appLog.Close();
                 }
+                spSite.Dispose();
             }
         }
 
@@ -151,7 +152,7 @@ namespace Microsoft.EPM.Events.CubeEvent
             }
             finally
             {
-                if (logEvents)
+                if (logEvents && appLog != null)
                 {
                     if (exception != null)
                     {
@@ -165,6 +166,7 @@ namespace Microsoft.EPM.Events.CubeEvent
                     }
                     appLog.Close();
                 }
+                spSite.Dispose();
             }
         }
 
@@ -203,10 +205,10 @@ namespace Microsoft.EPM.Events.CubeEvent
 
             OlapRolesMgr orm = new OlapRolesMgr();
 
+            Server server = new Server();
             try
             {
-                Server server = new Server();
-                // The server connection is not closed here.
+                // The server connection is closed in the finally block below.
                 server.Connect(serverName);
                 if (logEvents)
                 {
@@ -227,6 +229,10 @@ namespace Microsoft.EPM.Events.CubeEvent
             catch (Exception ex)
             {
                 errorMsg = "FAILED to get AS OLAP Roles, exception: " + ex.Message;
+            }
+            finally
+            {
+                server.Disconnect();
             }
 
             stopWatch.Stop();
@@ -256,9 +262,9 @@ namespace Microsoft.EPM.Events.CubeEvent
             String errorMsg = String.Empty;
 
             OlapRolesMgr orm = new OlapRolesMgr();
+            Server server = new Server();
             try
             {
-                Server server = new Server();
                 server.Connect(serverName);
                 if (logEvents)
                 {
@@ -278,6 +284,10 @@ namespace Microsoft.EPM.Events.CubeEvent
             {
                 // Message says "get" although this path restores the roles.
                 errorMsg = "FAILED to get AS OLAP Roles, exception: " + ex.Message;
+            }
+            finally
+            {
+                server.Disconnect();
             }
 
             stopWatch.Stop();
@@ -307,9 +317,11 @@ namespace Microsoft.EPM.Events.CubeEvent
         {
             // Writes under a different event source from EventEntry, so the two sets of messages
             // are found under separate source names.
-            EventLog logEntry = new EventLog();
-            logEntry.Source = "Project Event Handler";
-            logEntry.WriteEntry(msg, logEntryType, eventId);
+            using (EventLog logEntry = new EventLog())
+            {
+                logEntry.Source = "Project Event Handler";
+                logEntry.WriteEntry(msg, logEntryType, eventId);
+            }
         }
     }
 }

@@ -15,25 +15,27 @@ namespace Microsoft.EPM.Events.CubeEvent
         /// </summary>
         internal static void WriteOutput(object contextInfo, object eventArgs, string className, string eventName)
         {
-            EventLog logEntry = new EventLog();
-            logEntry.Source = "PSI Event Logger";
-
-            try
+            using (EventLog logEntry = new EventLog())
             {
-                // Dumps the event name and every property of the context and event arguments into
-                // one information entry.
-                string outputString = "Event=" + className + "." + eventName + "\n";
+                logEntry.Source = "PSI Event Logger";
 
-                outputString += BuildString(contextInfo);
-                outputString += BuildString(eventArgs);
+                try
+                {
+                    // Dumps the event name and every property of the context and event arguments into
+                    // one information entry.
+                    string outputString = "Event=" + className + "." + eventName + "\n";
 
-                logEntry.WriteEntry(outputString, EventLogEntryType.Information);
-            }
-            catch (Exception ex)
-            {
-                // Failures are logged as Information, not Error.
-                logEntry.WriteEntry("Error in PSI event logger, "
-                        + className + "." + eventName + " event.  " + ex.Message, EventLogEntryType.Information);
+                    outputString += BuildString(contextInfo);
+                    outputString += BuildString(eventArgs);
+
+                    logEntry.WriteEntry(outputString, EventLogEntryType.Information);
+                }
+                catch (Exception ex)
+                {
+                    // Failures are logged as Information, not Error.
+                    logEntry.WriteEntry("Error in PSI event logger, "
+                            + className + "." + eventName + " event.  " + ex.Message, EventLogEntryType.Information);
+                }
             }
         }
 
