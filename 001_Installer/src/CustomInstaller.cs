@@ -31,12 +31,16 @@ using Microsoft.Win32;
             {
                 // Opening with an empty machine name reads the local registry. Any failure,
                 // including a missing key or value, falls back to the fixed CONFIG_PATH.
-                RegistryKey rkLocal = RegistryKey.OpenRemoteBaseKey(RegistryHive.LocalMachine, "");
-                string officeSrvsPath = @"SOFTWARE\Microsoft\Office Server\12.0";
-                RegistryKey rkLocalMachineHive = rkLocal.OpenSubKey(officeSrvsPath);
-                string sBinPath = rkLocalMachineHive.GetValue("BinPath").ToString();
-                if (sBinPath.Length == 0) sBinPath = CONFIG_PATH;
-                return sBinPath;
+                using (RegistryKey rkLocal = RegistryKey.OpenRemoteBaseKey(RegistryHive.LocalMachine, ""))
+                {
+                    string officeSrvsPath = @"SOFTWARE\Microsoft\Office Server\12.0";
+                    using (RegistryKey rkLocalMachineHive = rkLocal.OpenSubKey(officeSrvsPath))
+                    {
+                        string sBinPath = rkLocalMachineHive.GetValue("BinPath").ToString();
+                        if (sBinPath.Length == 0) sBinPath = CONFIG_PATH;
+                        return sBinPath;
+                    }
+                }
             }
             catch (Exception)
             {
