@@ -39,8 +39,7 @@ namespace Microsoft.EPM.Events
         /// </summary>
         private string ComputeFileName(String ASinstanceName, String ASDbName)
         {
-            String aux = ASinstanceName.Replace(@"\", "_");
-            return aux + "__" + ASDbName;
+            return ASinstanceName.Replace(@"\", "_") + "__" + ASDbName;
         }
 
 
@@ -183,11 +182,11 @@ namespace Microsoft.EPM.Events
 
                         bool bHasDatabasePermition = false;
                         //a Role has either 1 or 0 DB Permitions
-                        foreach (DatabasePermission x in dbDatabasePermitions)
+                        foreach (DatabasePermission dbPermission in dbDatabasePermitions)
                         {
                             // Matching is by role name, while the permission is then fetched by role
                             // ID.
-                            if (x.Role.Name.Equals(role.Name))
+                            if (dbPermission.Role.Name.Equals(role.Name))
                             {
                                 bHasDatabasePermition = true;
                                 break;
@@ -204,13 +203,13 @@ namespace Microsoft.EPM.Events
                             //Write Admin from the Default permission
                             rdf.WriteLine(dbp.Administer.ToString());
                             //Write Process from the Default permission
-                            rdf.WriteLine((dbp.Process).ToString());
+                            rdf.WriteLine(dbp.Process.ToString());
                             //Write Read from the Default permission
-                            rdf.WriteLine((dbp.Read).ToString());
+                            rdf.WriteLine(dbp.Read.ToString());
                             //Write Write from the Default permission
-                            rdf.WriteLine((dbp.Write).ToString());
+                            rdf.WriteLine(dbp.Write.ToString());
                             //Write ReadDefinition from the Default permission
-                            rdf.WriteLine((dbp.ReadDefinition).ToString());
+                            rdf.WriteLine(dbp.ReadDefinition.ToString());
                         }
                         else
                         {
@@ -274,9 +273,9 @@ namespace Microsoft.EPM.Events
                                     // GetByName fail.
                                     rdf.WriteLine(dim.Name);
                                     rdf.WriteLine(p.Process.ToString());
-                                    rdf.WriteLine((p.Read).ToString());
-                                    rdf.WriteLine((p.Write).ToString());
-                                    rdf.WriteLine((p.ReadDefinition).ToString());
+                                    rdf.WriteLine(p.Read.ToString());
+                                    rdf.WriteLine(p.Write.ToString());
+                                    rdf.WriteLine(p.ReadDefinition.ToString());
                                 }
                             }
                         }
@@ -331,9 +330,9 @@ namespace Microsoft.EPM.Events
                                     // entry it has no Administer line.
                                     rdf.WriteLine(cube.Name);
                                     rdf.WriteLine(p.Process.ToString());
-                                    rdf.WriteLine((p.Read).ToString());
-                                    rdf.WriteLine((p.Write).ToString());
-                                    rdf.WriteLine((p.ReadDefinition).ToString());
+                                    rdf.WriteLine(p.Read.ToString());
+                                    rdf.WriteLine(p.Write.ToString());
+                                    rdf.WriteLine(p.ReadDefinition.ToString());
                                 }
                             }
                         }
@@ -356,11 +355,11 @@ namespace Microsoft.EPM.Events
         /// <param name="ASinstanceName">The SS Analysis name</param>
         /// <param name="ASDbName">The PWA Db name</param>
         /// <param name="db">The OLAP Database</param>
-        /// <param name="myRole">The OLAP roles to add</param>
+        /// <param name="dbRoles">The OLAP roles to add</param>
         /// <param name="LogFolder">The folder where the file is going to be saved</param>
         /// <param name="logEvents">Indicates if this class should write to log file during execution</param>
         /// <param name="appLog">The EventHandler's AppLog for recording important milestones</param>
-        public void ReadFromFile(String ASinstanceName, String ASDbName, Database db, RoleCollection myRole, String LogFolder, bool logEvents, AppLog appLog)
+        public void ReadFromFile(String ASinstanceName, String ASDbName, Database db, RoleCollection dbRoles, String LogFolder, bool logEvents, AppLog appLog)
         {
             // Counts are parsed as Int16, so a count above 32767 makes Convert throw.
             short nbOfRoles = 0;
@@ -373,16 +372,16 @@ namespace Microsoft.EPM.Events
                 // tell how many roles in file to retrieve at once when restoring
                 nbOfRoles = System.Convert.ToInt16(readLine);
 
-                String tachk, roleUserName, SyD;
+                String roleName, roleUserName, roleUserSid;
 
                 // Every ReadLine below must mirror a WriteLine in SaveToFile in the same order; one
                 // line out of step misreads the rest of the file.
                 for (int i = 1; i <= nbOfRoles; ++i)
                 {
-                    tachk = rdf.ReadLine();
+                    roleName = rdf.ReadLine();
                     // Adds a role by its saved name; if processing left a role with that name in
                     // place, the add can fail and abort the rest of the restore.
-                    Role newRole = db.Roles.Add(tachk);
+                    Role newRole = db.Roles.Add(roleName);
 
                     readLine = rdf.ReadLine();
                     short nbOfMembers = System.Convert.ToInt16(readLine);
@@ -390,9 +389,9 @@ namespace Microsoft.EPM.Events
                     for (int j = 1; j <= nbOfMembers; ++j)
                     {
                         roleUserName = rdf.ReadLine();
-                        SyD = rdf.ReadLine();
+                        roleUserSid = rdf.ReadLine();
 
-                        RoleMember user = new RoleMember(roleUserName, SyD);
+                        RoleMember user = new RoleMember(roleUserName, roleUserSid);
                         newRole.Members.Add(user);
                     }
                     // Role must be stored on the server before permissions can refer to its ID.

@@ -219,11 +219,11 @@ namespace Microsoft.EPM.Events.CubeEvent
                 // into an event log error.
                 Microsoft.AnalysisServices.Database db = server.Databases.GetByName(databaseName);
 
-                RoleCollection myRole = db.Roles;
+                RoleCollection dbRoles = db.Roles;
 
                 // Data file is named from the server and database names, so ReadOLAPRoles must get
                 // the same two values to find it.
-                orm.SaveToFile(serverName, databaseName, db, myRole, logFolder, logEvents, appLog);
+                orm.SaveToFile(serverName, databaseName, db, dbRoles, logFolder, logEvents, appLog);
                 succeeded = true;
             }
             catch (Exception ex)
@@ -273,11 +273,11 @@ namespace Microsoft.EPM.Events.CubeEvent
 
                 Microsoft.AnalysisServices.Database db = server.Databases.GetByName(databaseName);
 
-                RoleCollection myRole = db.Roles;
+                RoleCollection dbRoles = db.Roles;
 
                 // A failure partway leaves the roles restored so far on the server, and re-running
                 // then adds the same names again.
-                orm.ReadFromFile(serverName, databaseName, db, myRole, logFolder, logEvents, appLog);
+                orm.ReadFromFile(serverName, databaseName, db, dbRoles, logFolder, logEvents, appLog);
                 succeeded = true;
             }
             catch (Exception ex)
