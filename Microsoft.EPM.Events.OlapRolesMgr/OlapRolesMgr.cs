@@ -27,8 +27,7 @@ namespace Microsoft.EPM.Events
         /// </summary>
         private string ComputeFileName(string ASinstanceName, string ASDbName)
         {
-            string ExportFilename = ASinstanceName.Replace(@"\", "_");
-            return (ExportFilename + "__" + ASDbName);
+            return ASinstanceName.Replace(@"\", "_") + "__" + ASDbName;
         }
 
 
@@ -66,9 +65,9 @@ namespace Microsoft.EPM.Events
         {
             switch (str)
             {
-                case ("None"):
+                case "None":
                     return WriteAccess.None;
-                case ("Allowed"):
+                case "Allowed":
                     return WriteAccess.Allowed;
             }
 
@@ -171,14 +170,14 @@ namespace Microsoft.EPM.Events
                             // matched by role name. The five values below must stay in this order
                             // (Administer, Process, Read, Write, ReadDefinition), because ReadFromFile
                             // reads them back in exactly that sequence.
-                            DatabasePermission databasePermission2 = (DatabasePermission)myDatabasePermissions.GetByRole(myRole.ID);
+                            DatabasePermission databasePermission = myDatabasePermissions.GetByRole(myRole.ID);
                             // bool.ToString writes "True" or "False", and the enums write their member
                             // names. These are the forms the reader's conversions expect.
-                            rolesData.WriteLine(databasePermission2.Administer.ToString());
-                            rolesData.WriteLine(databasePermission2.Process.ToString());
-                            rolesData.WriteLine(databasePermission2.Read.ToString());
-                            rolesData.WriteLine(databasePermission2.Write.ToString());
-                            rolesData.WriteLine(databasePermission2.ReadDefinition.ToString());
+                            rolesData.WriteLine(databasePermission.Administer.ToString());
+                            rolesData.WriteLine(databasePermission.Process.ToString());
+                            rolesData.WriteLine(databasePermission.Read.ToString());
+                            rolesData.WriteLine(databasePermission.Write.ToString());
+                            rolesData.WriteLine(databasePermission.ReadDefinition.ToString());
                         }
                         else
                         {
@@ -187,7 +186,7 @@ namespace Microsoft.EPM.Events
                         }
 
                         // count dimensions that have permission for this role
-                        int count = 0;
+                        int dimensionCount = 0;
                         // Each dimension is counted at most once per role, thanks to the break, even
                         // if several of its permissions name the role.
                         foreach (Dimension dim in myDimensions)
@@ -197,17 +196,17 @@ namespace Microsoft.EPM.Events
                             {
                                 if (dimPerm.Role.Name.Equals(myRole.Name) == true)
                                 {
-                                    count++;
+                                    dimensionCount++;
                                     break; // jump to next dimension
                                 }
                             }
                         }
                         // add dimension permissions
-                        rolesData.WriteLine(count.ToString());
-                        // The second pass must emit exactly count entries, otherwise the reader falls
+                        rolesData.WriteLine(dimensionCount.ToString());
+                        // The second pass must emit exactly dimensionCount entries, otherwise the reader falls
                         // out of step. Both passes apply the same name test and stop at the first
                         // match per dimension, so they agree.
-                        if (count > 0)
+                        if (dimensionCount > 0)
                         {
                             // add the dimensions that have permission
                             // this is used when replaying a roles scrpit
@@ -233,7 +232,7 @@ namespace Microsoft.EPM.Events
                         }
 
                         // count Cubes that have permission for this role
-                        int count2 = 0;
+                        int cubeCount = 0;
                         // Each cube is counted at most once per role, mirroring the dimension count,
                         // so the number written equals the cube entries written below.
                         foreach (Cube cube in myCubes)
@@ -243,16 +242,16 @@ namespace Microsoft.EPM.Events
                             {
                                 if (cubePerm.Role.Name.Equals(myRole.Name) == true)
                                 {
-                                    count2++;
+                                    cubeCount++;
                                     break; // jump to next cube
                                 }
                             }
                         }
                         // add cube permissions
-                        rolesData.WriteLine(count2.ToString());
-                        // The cube entries must match count2 one for one, in the same field order as
+                        rolesData.WriteLine(cubeCount.ToString());
+                        // The cube entries must match cubeCount one for one, in the same field order as
                         // the dimension entries minus the dimension name.
-                        if (count2 > 0)
+                        if (cubeCount > 0)
                         {
                             // add the cubes that have permission
                             // this is used when replaying a roles scrpit
@@ -287,7 +286,7 @@ namespace Microsoft.EPM.Events
         }
 
 
-        public void ReadFromFile(string ASinstanceName, string ASDbName, Database db, RoleCollection myRole, string LogFolder, bool logEvents, AppLog appLog)
+        public void ReadFromFile(string ASinstanceName, string ASDbName, Database db, RoleCollection dbRoles, string LogFolder, bool logEvents, AppLog appLog)
         {
             short nbOfRoles = 0;
 
@@ -309,7 +308,7 @@ namespace Microsoft.EPM.Events
                 {
                     // read role name
                     string rolename = rolesData.ReadLine();
-                    // Roles are added to db.Roles, not to the myRole parameter. The role is updated
+                    // Roles are added to db.Roles, not to the dbRoles parameter. The role is updated
                     // before its permissions are added, because those permissions refer to role.ID.
                     Role role = db.Roles.Add(rolename);
                     // read number of members
