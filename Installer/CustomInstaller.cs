@@ -58,7 +58,7 @@ using Microsoft.Win32;
             try
             {
                 // These parameters come from the setup's custom action data. LOGFOLDERPATH must be
-                // present, because the EndsWith call at line 70 would throw on null.
+                // present, because the EndsWith call below would throw on null.
                 string url = Context.Parameters["URL"];
                 string logFolder = Context.Parameters["LOGFOLDERPATH"];
                 string logEveryHour = Context.Parameters["LOGFILEEVERYHOUR"];
@@ -69,9 +69,7 @@ using Microsoft.Win32;
                 // RegisterEventHandler loads the same file from the install directory.
                 RegisterAssemblyInGAC();
 
-                StringCollection eventUids = null;
-
-                eventUids = RegisterEventHandler(url);
+                StringCollection eventUids = RegisterEventHandler(url);
 
                 if (!logFolder.EndsWith(@"\")) logFolder += @"\";
                 UpdateEventsConfig(logFolder, logAdminEvent, logEveryHour);
@@ -238,7 +236,7 @@ using Microsoft.Win32;
 
                 XmlNodeList appSettingsList = appSettings.SelectNodes("add");
                 bool bFolderPath = false;
-                bool bLogFolder = false;
+                bool bLogAdminEvent = false;
                 bool bLogEveryHour = false;
 
                 // Keys that already exist are overwritten in place, and only the ones not found
@@ -254,7 +252,7 @@ using Microsoft.Win32;
                             break;
                         case "LogAdminCubeEvent" :
                             node.Attributes["value"].Value = logAdminEvent;
-                            bLogFolder = true;
+                            bLogAdminEvent = true;
                             break;
                         case "LogFileEveryHour":
                             node.Attributes["value"].Value = logFileEveryHour;
@@ -264,15 +262,15 @@ using Microsoft.Win32;
                 }
                 if (!bFolderPath)
                 {
-                    SetAttribute(config, appSettings, "LogFolderPath", logFolder);
+                    AddAppSetting(config, appSettings, "LogFolderPath", logFolder);
                 }
-                if (!bLogFolder)
+                if (!bLogAdminEvent)
                 {
-                    SetAttribute(config, appSettings, "LogAdminCubeEvent", logAdminEvent);
+                    AddAppSetting(config, appSettings, "LogAdminCubeEvent", logAdminEvent);
                 }
                 if (!bLogEveryHour)
                 {
-                    SetAttribute(config, appSettings, "LogFileEveryHour", logFileEveryHour);
+                    AddAppSetting(config, appSettings, "LogFileEveryHour", logFileEveryHour);
                 }
 
                 // The path is resolved again from the registry, which is expected to give the same
@@ -284,15 +282,15 @@ using Microsoft.Win32;
                 System.Windows.Forms.MessageBox.Show("UpdateEventsConfig failed.  " + ex.Message);
             }
         }
-        private void SetAttribute(XmlDocument doc, XmlNode appSettings, string key, string value)
+        private void AddAppSetting(XmlDocument doc, XmlNode appSettings, string key, string value)
         {
             XmlNode newNode = appSettings.AppendChild(doc.CreateNode(XmlNodeType.Element, "add", ""));
-            XmlAttribute newAttribute = doc.CreateAttribute("key");
-            newAttribute.Value = key;
-            newNode.Attributes.Append(newAttribute);
-            XmlAttribute newAttribute2 = doc.CreateAttribute("value");
-            newAttribute2.Value = value;
-            newNode.Attributes.Append(newAttribute2);
+            XmlAttribute keyAttribute = doc.CreateAttribute("key");
+            keyAttribute.Value = key;
+            newNode.Attributes.Append(keyAttribute);
+            XmlAttribute valueAttribute = doc.CreateAttribute("value");
+            valueAttribute.Value = value;
+            newNode.Attributes.Append(valueAttribute);
         }
 
         private string GetInstallDir()
