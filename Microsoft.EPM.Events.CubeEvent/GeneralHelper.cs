@@ -95,7 +95,7 @@ namespace Microsoft.EPM.Events
 
             for (int i = 0; i < errorArray.Length; i++)
             {
-                toReturn = toReturn + "\n" + ex.Message.ToString() + "\r\n";
+                toReturn = toReturn + "\n" + ex.Message + "\r\n";
                 toReturn = toReturn + "".PadRight(30, '=') + "\r\nPSCLientError Output:\r\n \r\n";
                 toReturn = toReturn + errorArray[i].ErrId.ToString() + "\n";
 

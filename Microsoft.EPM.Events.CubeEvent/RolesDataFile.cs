@@ -13,7 +13,7 @@ namespace Microsoft.EPM.Events
         /// Only one of these is set: the writer in write mode, the reader in read mode.
         /// </summary>
         private StreamWriter swData;
-        private StreamReader swReaderData;
+        private StreamReader srData;
 
         private String fileName;
 
@@ -42,7 +42,7 @@ namespace Microsoft.EPM.Events
 
             if (Reader)
             {
-                swReaderData = new StreamReader(path);
+                srData = new StreamReader(path);
             }
             else
             {
@@ -66,7 +66,7 @@ namespace Microsoft.EPM.Events
         /// </summary>
         public String ReadLine()
         {
-            return (swReaderData.ReadLine());
+            return (srData.ReadLine());
         }
 
         /// <summary>
@@ -125,9 +125,9 @@ namespace Microsoft.EPM.Events
         /// </summary>
         public void CloseReader()
         {
-            if (swReaderData != null)
+            if (srData != null)
             {
-                swReaderData.Close();
+                srData.Close();
             }
         }
     }
